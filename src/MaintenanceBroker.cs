@@ -49,7 +49,7 @@ try {
 
     public static async Task<JsonNode?> RunAsync(string body, bool requireElevation = true)
     {
-        var pipeName = "lanrino-" + Guid.NewGuid().ToString("N");
+        var pipeName = "5011-" + Guid.NewGuid().ToString("N");
         using var identity = WindowsIdentity.GetCurrent();
         var acl = new PipeSecurity();
         // Protecting the DACL drops inherited rules, so only the current user's SID can open the

@@ -42,6 +42,8 @@ public sealed class MonitorPreferencesStore(string directory)
     }
 }
 
+public enum WindowCloseAction { Exit, ExitAfterOperation, HideToTray, WaitForOperation }
+
 public static class TrayLifecycle
 {
     /// <summary>

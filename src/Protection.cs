@@ -11,7 +11,7 @@ public sealed class DomainProtection(Journal journal, IEnumerable<string>? polic
     /// Keys look like "CurrentUser|Registry64|&lt;policy path&gt;\URLBlocklist" and are compared
     /// ignoring case, matching journal targets.
     /// </summary>
-    private readonly HashSet<string> targets = (policyPaths ?? BrowserCleaner.Browsers.Select(b => b.Policy))
+    private readonly HashSet<string> targets = (policyPaths ?? BrowserCleaner.Browsers.Select(b => b.PolicyPath))
         .SelectMany(path => new[] { "URLBlocklist", "NotificationsBlockedForUrls" }
             .Select(policy => $"CurrentUser|Registry64|{path}\\{policy}")).ToHashSet(StringComparer.OrdinalIgnoreCase);
     private string? Domain(JournalEntry entry)

@@ -26,7 +26,7 @@ public sealed class Scanner
 
         foreach (var browser in BrowserCleaner.Browsers)
         {
-            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), browser.Folder);
+            var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), browser.DataPath);
             if (!Directory.Exists(root))
             {
                 report.Coverage.Add($"{browser.Name}: no profile directory for current user");
@@ -141,22 +141,22 @@ public sealed class Scanner
             try
             {
                 using var baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-                using var policy = baseKey.OpenSubKey(browser.PolicyRoot);
+                using var policy = baseKey.OpenSubKey(browser.PolicyPath);
                 if (policy == null) continue;
                 string[] subkeys = ["", "RestoreOnStartupURLs", "NotificationsAllowedForUrls", "ExtensionInstallForcelist", "ExtensionSettings", "Recommended"];
                 foreach (var child in subkeys)
-                using (var key = child.Length == 0 ? baseKey.OpenSubKey(browser.PolicyRoot) : policy.OpenSubKey(child))
+                using (var key = child.Length == 0 ? baseKey.OpenSubKey(browser.PolicyPath) : policy.OpenSubKey(child))
                 {
                     if (key == null) continue;
                     foreach (var name in key.GetValueNames())
                     {
                         if (key.GetValue(name) is not string value) continue;
                         var feedHits = feedMatcher.InText(value);
-                        if (feedHits.Count > 0) report.Findings.Add(FeedMatcher.Review($"{browser.Name} policy", $"{hive}\\{browser.PolicyRoot}\\{child} / {name}", feedHits));
+                        if (feedHits.Count > 0) report.Findings.Add(FeedMatcher.Review($"{browser.Name} policy", $"{hive}\\{browser.PolicyPath}\\{child} / {name}", feedHits));
                         if (rules.MatchesText(value))
                             report.Findings.Add(new Finding
                             {
-                                Category = $"{browser.Name} policy", Location = $"{hive}\\{browser.PolicyRoot}\\{child} / {name}", Evidence = value,
+                                Category = $"{browser.Name} policy", Location = $"{hive}\\{browser.PolicyPath}\\{child} / {name}", Evidence = value,
                                 Action = "Review policy source / administrator; a managed setting may restore the unwanted site"
                             });
                     }
