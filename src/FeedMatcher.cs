@@ -180,8 +180,8 @@ public sealed class FeedMatcher
   {
     Category = category, Location = location, Source = "URLhaus cache", Kind = "review",
     Evidence = string.Join("; ", matches.Take(12).Select(m =>
-      m.Host + (RequiresExactUrl(m.Host) ? " (exact listed URL reference: " : " (host association; example reported URL: ") + m.SampleUrl + ")") +
-      (matches.Count > 12 ? $"; +{matches.Count - 12} more hosts" : "")),
+      m.Host + (RequiresExactUrl(m.Host) ? " (exact listed URL reference: " : " (host association; example reported URL: ") + m.SampleUrl + ")")) +
+      (matches.Count > 12 ? $"; +{matches.Count - 12} more hosts" : ""),
     Action = "Review only. Select this row and choose Review finding. A URLhaus reference alone does not justify removing an extension or blocking an entire shared service."
   };
 }
