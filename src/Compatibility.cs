@@ -44,7 +44,8 @@ static class FrameworkExtensions
             get => Placeholders.TryGetValue(box, out var text) ? text : "";
             set
             {
-                Placeholders.Remove(box);Placeholders.Add(box, value);
+                Placeholders.Remove(box);
+                Placeholders.Add(box, value);
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
                 void Apply() => SendMessage(box.Handle, 0x1501, IntPtr.Zero, value);
                 if (box.IsHandleCreated) Apply(); else box.HandleCreated += (_, _) => Apply();
@@ -60,7 +61,6 @@ static class FrameworkExtensions
         /// </summary>
         public static bool IsPathFullyQualified(string path)
         {
-            if (path is null) throw new ArgumentNullException(nameof(path));
             if (Path.DirectorySeparatorChar == '/') return path.StartsWith("/", StringComparison.Ordinal);
             static bool Separator(char c) => c is '\\' or '/';
             if (path.Length < 2) return false;
