@@ -14,7 +14,7 @@ public sealed class ThreatFeedSettings
 {
     public bool Enabled { get; set; }
     public bool RememberAuthKey { get; set; }
-    public string AuthKey { get; set; }
+    public string? AuthKey { get; set; }
     public string? ProtectedAuthKey { get; set; }
 }
 
