@@ -45,7 +45,7 @@ public sealed class CleanupTests : IDisposable
             var report = new Scanner().Scan(rules);
             var browser = Assert.Single(report.Findings, f => f.Kind == "preferences");
             Assert.Contains("Remove notifications permission: https://ads.example.com:443,*", browser.Evidence);
-            var run = report.Findings.First(f => f.Kind == "run" && f.Name == runName && f.Target.Contains("Registry64"));
+            var run = Assert.Single(report.Findings, f => f.Kind == "run" && f.Name == runName);
 
             // Repair selected does this for each kind of finding.
             var journal = new Journal(Path.Combine(folder, "Backups"));
