@@ -21,9 +21,9 @@ public sealed class DomainProtection(Journal journal, IEnumerable<string>? polic
         if (entry.Restored || entry.Kind != "registry" || entry.Before != null || entry.After == null ||
             !targets.Contains(entry.Target) || entry.ValueKind != RegistryValueKind.String ||
             !int.TryParse(entry.Name, out var sequence) || sequence < 1) return null;
-        var append = entry.Target.EndsWith(@"\NotificationsBlockedForUrls", StringComparison.OrdinalIgnoreCase);
+        var notifications = entry.Target.EndsWith(@"\NotificationsBlockedForUrls", StringComparison.OrdinalIgnoreCase);
         var value = entry.After;
-        if (append)
+        if (notifications)
         {
             // Notification entries hold the domain with a "[*.]" prefix, so "[*.]example.com"
             // yields "example.com". Values without the prefix are ignored.
