@@ -65,8 +65,8 @@ public sealed class FeedMatcher
   {
     string? host = ThreatFeedStore.HostFromUrl(value);
     if (host is null) return null;
-    UriBuilder ub = new(value) { Host = host, Fragment = "" };
-    return ub.Uri.AbsoluteUri;
+    UriBuilder builder = new(value) { Host = host, Fragment = "" };
+    return builder.Uri.AbsoluteUri;
   }
 
   /// <summary>Any URL on a listed dedicated host matches; on a shared host only

@@ -80,9 +80,9 @@ public sealed class Journal(string directory)
     /// </summary>
     public static RegistryKey OpenRegistry(string target, bool writable)
     {
-        var p = target.Split('|', 3);
-        using var basekey = RegistryKey.OpenBaseKey(Enum.Parse<RegistryHive>(p[0]), Enum.Parse<RegistryView>(p[1]));
-        return (writable ? basekey.CreateSubKey(p[2], true) : basekey.OpenSubKey(p[2]))
+        var parts = target.Split('|', 3);
+        using var baseKey = RegistryKey.OpenBaseKey(Enum.Parse<RegistryHive>(parts[0]), Enum.Parse<RegistryView>(parts[1]));
+        return (writable ? baseKey.CreateSubKey(parts[2], true) : baseKey.OpenSubKey(parts[2]))
             ?? throw new IOException("Registry key is missing.");
     }
     /// <summary>

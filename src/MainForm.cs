@@ -204,7 +204,7 @@ public sealed partial class MainForm:Form{
                 // top-level "homepage" string.
                 var value=profile.Firefox?BrowserManagement.FirefoxHomepage(System.Text.Encoding.UTF8.GetString(content)):System.Text.Json.Nodes.JsonNode.Parse(content)?["homepage"]?.GetValue<string>();
                 if(value!=null)addresses.Add(BrowserManagement.ValidateHomepage(value));
-            }catch(Exception s) when(s is ArgumentException or System.Text.Json.JsonException or InvalidOperationException or FormatException){}
+            }catch(Exception ex) when(ex is ArgumentException or System.Text.Json.JsonException or InvalidOperationException or FormatException){}
         }
         // Removes exact duplicates and keeps the order of first occurrence.
         addresses=addresses.Distinct().ToList();

@@ -24,13 +24,13 @@ public sealed class Rules
         // A user copy in LocalApplicationData wins over the rules.json shipped beside the
         // executable.
         var path = File.Exists(RulesPath) ? RulesPath : Path.Combine(AppContext.BaseDirectory, "rules.json");
-        var r = JsonSerializer.Deserialize<Rules>(File.ReadAllText(path), Json)
+        var rules = JsonSerializer.Deserialize<Rules>(File.ReadAllText(path), Json)
             ?? throw new InvalidDataException("Rules are empty.");
-        if (r.Version != 1)
+        if (rules.Version != 1)
             throw new InvalidDataException("Unsupported rules version.");
         // One invalid domain fails the whole load. Duplicates are dropped after normalizing.
-        r.Domains = r.Domains.Select(Normalize).Distinct().ToList();
-        return r;
+        rules.Domains = rules.Domains.Select(Normalize).Distinct().ToList();
+        return rules;
     }
     public void Save()
     {
