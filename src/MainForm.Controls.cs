@@ -276,7 +276,7 @@ public sealed partial class MainForm {
     }
     void ShowFindingDetails(){
         if(grid.CurrentRow?.DataBoundItem is not Finding finding)return;
-        using var dialog=new Form{Text="Finding details — renlaFen System Cleaner",StartPosition=FormStartPosition.CenterParent,Size=new(900,650),MinimumSize=new(650,450),Font=Font,Icon=Icon};
+        using var dialog=new Form{Text="Finding details — "+ProductTitle,StartPosition=FormStartPosition.CenterParent,Size=new(900,650),MinimumSize=new(650,450),Font=Font,Icon=Icon};
         var layout=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new(18),ColumnCount=1,RowCount=2};
         layout.ColumnStyles.Add(new(SizeType.Percent,100));layout.RowStyles.Add(new(SizeType.Percent,100));layout.RowStyles.Add(new(SizeType.AutoSize));
         layout.Controls.Add(new TextBox{ReadOnly=true,Multiline=true,Dock=DockStyle.Fill,ScrollBars=ScrollBars.Vertical,Text=FindingReviewText.Describe(finding)});
@@ -407,7 +407,7 @@ public sealed partial class MainForm {
     }
     void InitializeTray(){
         trayIcon.Text=ProductTitle;trayIcon.Icon=applicationTrayIcon;trayIcon.ContextMenuStrip=trayMenu;
-        var open=new ToolStripMenuItem("Open renlaFen System Cleaner");open.Click+=(_,_)=>RestoreFromTray();
+        var open=new ToolStripMenuItem("Open "+ProductTitle);open.Click+=(_,_)=>RestoreFromTray();
         // Flipping the checkbox runs its CheckedChanged handler, so the tray and the form share
         // one code path. Ignored once exit is requested.
         trayIcon.DoubleClick+=(_,_)=>RestoreFromTray();trayMonitoring.Click+=(_,_)=>{if(!exitRequested)backgroundMonitor.Checked=!backgroundMonitor.Checked;};
