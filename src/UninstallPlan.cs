@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-using static System.Environment;
 namespace SystemCleaner;
 /// <summary>
 /// Only the MSI and Vendor methods can be launched.
